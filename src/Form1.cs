@@ -5,6 +5,9 @@ using System.Drawing;
 using System.Runtime.InteropServices;
 using System.Timers;
 using System.Threading;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 namespace HIDBootLoader
 {
     public partial class Form1 : System.Windows.Forms.Form
@@ -24,6 +27,8 @@ namespace HIDBootLoader
         const uint PURGE_RXABORT = 0x0002;
         const uint PURGE_TXCLEAR = 0x0004;
         const uint PURGE_RXCLEAR = 0x0008;
+        const uint DIGCF_PRESENT = 0x00000002;
+        const uint DIGCF_DEVICEINTERFACE = 0x00000010;
         /// <summary>
         /// Handle fields are compared against this value to tell whether they are open.
         /// </summary>
@@ -39,9 +44,32 @@ namespace HIDBootLoader
         const byte ERR_USB_PROGRAM = 2;
         const byte ERR_UNKNOWN = 255;
 
+        // Bootloader commands
+        const byte CMD_QUERY = 0x01;
+        const byte CMD_ERASE = 0x02;
+        const byte CMD_PROGRAM = 0x03;
+        const byte CMD_CRC = 0x04;
+        const byte CMD_FINISH = 0x05;
+        const byte BYTES_PER_PROGRAM_PACKET = 56;
+
+        // Interfaces
+        const byte INTERFACE_USB = 0;
+        const byte INTERFACE_COM = 1;
+        const byte INTERFACE_LAN = 2;
+        const int LAN_PORT = 4000;
+
         // Thread
         Thread ProgramThread = null;
         Thread MultiImageThread = null;
+
+        // Connection: the interface and the COM port or network adapter chosen for the program
+        // thread, and the region that it programs
+        byte selectedInterface;
+        string selectedConnection;
+        byte currentRegion = 0;
+        private unsafe void* hComDev = INVALID_HANDLE_VALUE;
+        UdpClient udpClient = null;
+        IPEndPoint deviceEndPoint = null;
 
         // Thread Results
         string DeviceIDToFind;
@@ -125,6 +153,15 @@ namespace HIDBootLoader
         private System.Windows.Forms.TextBox textBox_device_bl;
         private System.Windows.Forms.Label label1;
         private System.Windows.Forms.Timer tmr_ThreadStatus;
+
+        public Form1()
+        {
+            InitializeComponent();
+
+            DeviceIDToFind = "vid_1209&pid_0001";
+            bytesPerPacket = 64;
+        }
+
         /// <summary>
         /// The six region buffers are freed and each pointer is reset to null. A second call, or a
         /// DeviceRemoved after it, then skips them instead of freeing twice.
@@ -692,6 +729,29 @@ namespace HIDBootLoader
             MultiImageThread.Start(); 
         }
 
+        // MultiImageThreadBody
+        // A. Program region 0, 1, ... in turn, each by a program thread that is started and joined
+        // B. Stop at the first region that does not end in "Programming Complete"
+        void MultiImageThreadBody()
+        {
+            byte region;
+
+            for (region = 0; region < memoryRegionsDetected; region++)
+            {
+                Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                {
+                    // ProgramThreadStart resets bl_no_resp, but Program is pressed only once
+                    int programPressed = Module1.bl_no_resp;
+                    ProgramThreadStart(region);
+                    Module1.bl_no_resp = programPressed;
+                }));
+                ProgramThread.Join();
+
+                if (ProgramThreadResults != ERR_USB)
+                    break;
+            }
+        }
+
         void MultiImageThreadAbort()
         {
             ProgramThreadAbort();
@@ -769,6 +829,323 @@ namespace HIDBootLoader
             Module1.bl_no_resp = 0;
           
 
+        }
+
+        // ProgramThreadStart
+        // A. Abort the program thread
+        // B. Create a new program thread for the region, start it and the status timer
+        void ProgramThreadStart(byte region = 0)
+        {
+            ProgramThreadAbort();
+
+            // The thread reads the chosen interface from here, not from the controls
+            selectedInterface = radioButton_USB.Checked ? INTERFACE_USB :
+                (radioButton_COM.Checked ? INTERFACE_COM : INTERFACE_LAN);
+            selectedConnection = (selectedInterface == INTERFACE_COM) ? comboBox_COM.Text : comboBox1.Text;
+            currentRegion = region;
+            ProgramThreadResults = ERR_NONE;
+
+            ProgramThread = new Thread(new ThreadStart(ProgramThreadBody));
+            ProgramThread.Start();
+            tmr_ThreadStatus.Start();
+        }
+
+        // ProgramThreadBody
+        // A. Find the device: QUERY over the chosen interface until it answers or 50 ticks pass
+        // B. Show the device and wait for the Program button
+        // C. Erase, program and verify the region; the timer shows the results
+        unsafe void ProgramThreadBody()
+        {
+            byte region = currentRegion;
+            byte[] answer = new byte[bytesPerPacket];
+            byte[] packet;
+            bool success = false;
+            uint offset, count, length, crc;
+            byte* image;
+
+            // A new search replaces the connection of the last one
+            CloseInterface();
+            Module1.retry_timer_expired = 0;
+            while (!success && Module1.retry_timer_expired < 50)
+            {
+                success = OpenInterface() && SendPacket(NewPacket(CMD_QUERY, 0, 0), answer);
+                if (!success)
+                    Thread.Sleep(100);
+            }
+
+            if (!success)
+            {
+                CloseInterface();
+                Invoke(new System.Windows.Forms.MethodInvoker(delegate
+                {
+                    ShowMessage("Device Not Found");
+                    btn_OpenHexFile.Enabled = true;
+                    radioButton_COM.Enabled = true;
+                    radioButton_ETH.Enabled = true;
+                    radioButton_USB.Enabled = true;
+                    comboBox_COM.Enabled = radioButton_COM.Checked;
+                    comboBox1.Enabled = radioButton_ETH.Checked;
+                }));
+                return;
+            }
+
+            Invoke(new System.Windows.Forms.MethodInvoker(delegate
+            {
+                textBox_device_bl.Text = answer[1] + "." + answer[2];
+                textBox_device_hw.Text = answer[3] + "." + answer[4];
+                textBox_device_fw.Text = answer[5] + "." + answer[6];
+                textBox_device_date.Text = ReleaseDate(answer, 7);
+                DeviceAttached();
+                ShowMessage("Press Button Program");
+                btn_ProgramVerify.Enabled = true;
+            }));
+
+            // btn_ProgramVerify_Click resumes the thread, unless Program was pressed already
+            if (Module1.bl_no_resp != 1)
+                Thread.CurrentThread.Suspend();
+
+            image = getMemoryRegion(region);
+            length = memoryRegions[region].Size;
+
+            success = SendPacket(NewPacket(CMD_ERASE, region, 0), answer) && (answer[1] == 0);
+            if (success)
+            {
+                enablePrint = true;
+                ProgramThreadResults = 6;
+            }
+
+            for (offset = 0; success && (offset < length); offset = offset + count)
+            {
+                count = Math.Min(length - offset, BYTES_PER_PROGRAM_PACKET);
+                packet = NewPacket(CMD_PROGRAM, region, offset);
+                packet[6] = (byte)count;
+                Marshal.Copy((IntPtr)(image + offset), packet, 8, (int)count);
+                success = SendPacket(packet, answer) && (answer[1] == 0);
+                progressStatus = (offset + count) * 100.0f / length;
+            }
+
+            setup_crcCCITT16();
+            crc = crcbitbybitfast(image, length);
+            success = success && SendPacket(NewPacket(CMD_CRC, region, length), answer) &&
+                (answer[1] == 0) && ((answer[2] | (answer[3] << 8)) == crc);
+
+            if (success)
+                Module1.bl_FirstRunAfterFWLoad = true;
+            ProgramThreadResults = success ? ERR_USB : ERR_USB_PROGRAM;
+        }
+
+        // A command: byte 0 the command, byte 1 the region, bytes 2-5 a number (little-endian)
+        byte[] NewPacket(byte command, byte region, uint number)
+        {
+            byte[] packet = new byte[bytesPerPacket];
+
+            packet[0] = command;
+            packet[1] = region;
+            BitConverter.GetBytes(number).CopyTo(packet, 2);
+            return packet;
+        }
+
+        // SendPacket
+        // Sends one command over the chosen interface and reads its answer into answer. Returns
+        // true when the answer to that command came.
+        unsafe bool SendPacket(byte[] packet, byte[] answer)
+        {
+            uint n = 0;
+            int received;
+            void* h = hComDev;
+            byte[] report;
+            IPEndPoint sender = null;
+
+            if (selectedInterface == INTERFACE_LAN)
+            {
+                if (udpClient == null)
+                    return false;
+                try
+                {
+                    udpClient.Send(packet, packet.Length, deviceEndPoint);
+                    report = udpClient.Receive(ref sender);
+                }
+                catch (SocketException)
+                {
+                    return false;
+                }
+                // The first answer's sender is the device; later packets go to it
+                deviceEndPoint = sender;
+                Array.Copy(report, answer, Math.Min(report.Length, answer.Length));
+            }
+            else if (selectedInterface == INTERFACE_COM)
+            {
+                fixed (byte* p = packet, a = answer)
+                {
+                    if (Module1.WriteFile(h, p, bytesPerPacket, &n, null) == 0)
+                        return false;
+                    // The first block tells whether the device answers; ReceiveData reads the rest
+                    received = ReadCommBlock(&h, (sbyte*)a, bytesPerPacket);
+                    if (received == 0)
+                        return false;
+                    ReceiveData(&h, (sbyte*)a + received, bytesPerPacket - received);
+                }
+            }
+            else
+            {
+                // A HID report: report ID 0, then the packet
+                report = new byte[bytesPerPacket + 1];
+                packet.CopyTo(report, 1);
+                fixed (byte* r = report)
+                {
+                    if ((Module1.WriteFile(Module1.hInterruptEvent, r, (uint)report.Length, &n, null) == 0) ||
+                        (Module1.ReadFile(Module1.hInterruptEventRead, r, (uint)report.Length, &n, null) == 0) ||
+                        (n != report.Length))
+                        return false;
+                }
+                Array.Copy(report, 1, answer, 0, bytesPerPacket);
+            }
+
+            return answer[0] == packet[0];
+        }
+
+        // OpenInterface
+        // Opens the chosen interface, unless it is open: the HID interface of DeviceIDToFind, the
+        // COM port, or a UDP socket on the network adapter that broadcasts to its subnet.
+        unsafe bool OpenInterface()
+        {
+            byte[] name;
+            byte[] broadcast;
+            byte[] mask;
+            int i;
+            UnicastIPAddressInformation address = null;
+
+            if (selectedInterface == INTERFACE_LAN)
+            {
+                foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    if ((udpClient == null) && (adapter.Name == selectedConnection))
+                        address = AdapterIPv4Address(adapter);
+                }
+                if (address != null)
+                {
+                    udpClient = new UdpClient(new IPEndPoint(address.Address, 0));
+                    udpClient.EnableBroadcast = true;
+                    udpClient.Client.ReceiveTimeout = 500;
+                    // The subnet broadcast address: address | ~mask
+                    broadcast = address.Address.GetAddressBytes();
+                    mask = address.IPv4Mask.GetAddressBytes();
+                    for (i = 0; i < broadcast.Length; i++)
+                        broadcast[i] = (byte)(broadcast[i] | ~mask[i]);
+                    deviceEndPoint = new IPEndPoint(new IPAddress(broadcast), LAN_PORT);
+                }
+                return udpClient != null;
+            }
+
+            if (selectedInterface == INTERFACE_COM)
+            {
+                if (hComDev == INVALID_HANDLE_VALUE)
+                {
+                    name = System.Text.Encoding.ASCII.GetBytes("\\\\.\\" + selectedConnection + "\0");
+                    fixed (byte* p = name)
+                    {
+                        hComDev = Module1.CreateFileA((sbyte*)p, GENERIC_READ | GENERIC_WRITE, 0, null,
+                            OPEN_EXISTING, 0, null);
+                    }
+                }
+                return hComDev != INVALID_HANDLE_VALUE;
+            }
+
+            if ((Module1.hInterruptEventRead == INVALID_HANDLE_VALUE) && FindHidInterface())
+            {
+                Module1.hInterruptEvent = Module1.CreateFileA((sbyte*)((byte*)Module1.gp_dev_path + 4),
+                    GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, null, OPEN_EXISTING, 0, null);
+                Module1.lErrorCreate = Module1.GetLastError();
+                Module1.hInterruptEventRead = Module1.CreateFileA((sbyte*)((byte*)Module1.gp_dev_path + 4),
+                    GENERIC_READ, FILE_SHARE_READ | FILE_SHARE_WRITE, null, OPEN_EXISTING, 0, null);
+                Module1.lErrorRW = Module1.GetLastError();
+                if (Module1.lErrorRW == 0 && Module1.lErrorCreate == 0)
+                    Module1.deviceAttached = 1;
+                else
+                    CloseInterface();
+            }
+            return Module1.hInterruptEventRead != INVALID_HANDLE_VALUE;
+        }
+
+        // CloseInterface
+        // Closes whatever connection is open
+        unsafe void CloseInterface()
+        {
+            void* h = hComDev;
+
+            if (h != INVALID_HANDLE_VALUE)
+                CloseConnection(&h);
+            if (udpClient != null)
+                udpClient.Close();
+            if (Module1.hInterruptEvent != INVALID_HANDLE_VALUE)
+                Module1.CloseHandle(Module1.hInterruptEvent);
+            if (Module1.hInterruptEventRead != INVALID_HANDLE_VALUE)
+                Module1.CloseHandle(Module1.hInterruptEventRead);
+
+            hComDev = INVALID_HANDLE_VALUE;
+            udpClient = null;
+            Module1.hInterruptEvent = INVALID_HANDLE_VALUE;
+            Module1.hInterruptEventRead = INVALID_HANDLE_VALUE;
+        }
+
+        // FindHidInterface
+        // Looks for the HID interface whose path holds DeviceIDToFind and keeps its
+        // SP_DEVICE_INTERFACE_DETAIL_DATA in Module1.gp_dev_path
+        unsafe bool FindHidInterface()
+        {
+            Guid hidGuid;
+            SP_DEVICE_INTERFACE_DATA interfaceData;
+            uint index, size = 0;
+            void* deviceInfo;
+            void* detail;
+            bool found = false;
+
+            Module1.HidD_GetHidGuid(&hidGuid);
+            deviceInfo = Module1.SetupDiGetClassDevsA(&hidGuid, null, null,
+                DIGCF_PRESENT | DIGCF_DEVICEINTERFACE);
+            interfaceData.cbSize = (uint)sizeof(SP_DEVICE_INTERFACE_DATA);
+
+            for (index = 0; !found && (Module1.SetupDiEnumDeviceInterfaces(deviceInfo, null, &hidGuid,
+                index, &interfaceData) != 0); index++)
+            {
+                Module1.SetupDiGetDeviceInterfaceDetailA(deviceInfo, &interfaceData, null, 0, &size, null);
+                detail = Module1.malloc((UIntPtr)size);
+                // cbSize of SP_DEVICE_INTERFACE_DETAIL_DATA_A: 8 on 64-bit Windows, 5 on 32-bit
+                *(uint*)detail = (uint)((IntPtr.Size == 8) ? 8 : 5);
+                found = (Module1.SetupDiGetDeviceInterfaceDetailA(deviceInfo, &interfaceData, detail,
+                    size, null, null) != 0) &&
+                    new string((sbyte*)detail + 4).ToLower().Contains(DeviceIDToFind);
+                if (found)
+                {
+                    Module1.free(Module1.gp_dev_path);
+                    Module1.gp_dev_path = detail;
+                    Module1.bl_USB_detected = 1;
+                }
+                else
+                {
+                    Module1.free(detail);
+                }
+            }
+
+            Module1.SetupDiDestroyDeviceInfoList(deviceInfo);
+            return found;
+        }
+
+        // ScanForHardwareChanges
+        // Asks Windows to enumerate the devices again, so that a newly plugged device is found
+        unsafe void ScanForHardwareChanges()
+        {
+            uint devInst;
+
+            if (Module1.CM_Locate_DevNodeA(&devInst, null, 0) == 0)
+                Module1.CM_Reenumerate_DevNode(devInst, 0);
+        }
+
+        // SenCMDfinish
+        // Sends FINISH over the open connection, if there is one: the device leaves its bootloader
+        void SenCMDfinish()
+        {
+            SendPacket(NewPacket(CMD_FINISH, 0, 0), new byte[bytesPerPacket]);
         }
 
         ////////////////////////////////////////////////////////////////////////
@@ -1147,6 +1524,18 @@ namespace HIDBootLoader
         }
 
         /// <summary>
+        /// Reads up to MaxLength bytes of the port into pBuffer and returns how many it read.
+        /// </summary>
+        unsafe int ReadCommBlock(void **pComDev, sbyte *pBuffer, int MaxLength)
+        {
+            uint
+                read = 0;
+
+            Module1.ReadFile(*pComDev, (byte*)pBuffer, (uint)MaxLength, &read, null);
+            return (int)read;
+        }
+
+        /// <summary>
         /// Maps an ASCII hex digit to its value: 48-57 are '0'-'9', 97-102 are 'a'-'f' and 65-70
         /// are 'A'-'F'. For example, 'c' (99) gives 12. Any other character gives 0.
         /// </summary>
@@ -1287,6 +1676,140 @@ namespace HIDBootLoader
                 listBox1.SelectedIndex = listBox1.Items.Count - 1;
                 enablePrint = false;
             }
+        }
+
+        private void btn_OpenHexFile_Click(object sender, System.EventArgs e)
+        {
+            System.Windows.Forms.OpenFileDialog dialog = new System.Windows.Forms.OpenFileDialog();
+
+            // Cancel changes nothing
+            dialog.Filter = "Firmware File (*.bin)|*.bin";
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                LoadFirmwareFile(dialog.FileName);
+        }
+
+        // LoadFirmwareFile
+        // A. Check the file: a 9-byte header (HW and FW revisions, release date, image count 1-6),
+        //    then each image as a 4-byte length (at least 1) and that many bytes, and nothing more
+        // B. Put image i into region i, fill File Info and enable the interfaces
+        unsafe void LoadFirmwareFile(string fileName)
+        {
+            byte[] file = System.IO.File.ReadAllBytes(fileName);
+            byte count = (file.Length >= 9) ? file[8] : (byte)0;
+            byte region;
+            int offset = 9;
+            uint length;
+
+            // offset is -1 once an image runs past the end of the file
+            for (region = 0; (region < count) && (offset >= 0); region++)
+            {
+                length = (offset + 4 <= file.Length) ? BitConverter.ToUInt32(file, offset) : 0;
+                offset = ((length >= 1) && (length <= file.Length - offset - 4)) ?
+                    offset + 4 + (int)length : -1;
+            }
+
+            if ((count < 1) || (count > 6) || (offset != file.Length))
+            {
+                ShowMessage("Invalid Firmware File");
+                return;
+            }
+
+            // The regions of a file opened before are freed first
+            for (region = 0; region < 6; region++)
+            {
+                Module1.free(getMemoryRegion(region));
+                setMemoryRegion(region, null);
+            }
+            if (memoryRegions == null)
+                memoryRegions = (_MEMORY_REGION*)Module1.malloc((UIntPtr)(6 * sizeof(_MEMORY_REGION)));
+
+            for (region = 0, offset = 9; region < count; region++, offset = offset + 4 + (int)length)
+            {
+                length = BitConverter.ToUInt32(file, offset);
+                pData = (byte*)Module1.malloc((UIntPtr)length);
+                Marshal.Copy(file, offset + 4, (IntPtr)pData, (int)length);
+                setMemoryRegion(region, pData);
+                memoryRegions[region].Size = length;
+            }
+            memoryRegionsDetected = count;
+            Module1.multiImageMode = (count > 1);
+
+            textBox_file_hw.Text = file[0] + "." + file[1];
+            textBox_file_fw.Text = file[2] + "." + file[3];
+            textBox_file_date.Text = ReleaseDate(file, 4);
+
+            radioButton_COM.Enabled = true;
+            radioButton_ETH.Enabled = true;
+            radioButton_USB.Enabled = true;
+            ShowMessage("Select Interface");
+        }
+
+        // A release date as day, month and a 2-byte year (little-endian), shown as dd.MM.yyyy
+        static string ReleaseDate(byte[] data, int index)
+        {
+            return string.Format("{0:00}.{1:00}.{2:0000}", data[index], data[index + 1],
+                BitConverter.ToUInt16(data, index + 2));
+        }
+
+        // Shows one message in the list box in place of the earlier ones
+        void ShowMessage(string message)
+        {
+            listBox1.Items.Clear();
+            enablePrint = true;
+            if (enablePrint == true)
+            {
+                listBox1.Items.Add(message);
+                listBox1.SelectedIndex = listBox1.Items.Count - 1;
+                enablePrint = false;
+            }
+        }
+
+        // The COM ports follow item 0, the prompt
+        private void comboBox_COM_DropDown(object sender, System.EventArgs e)
+        {
+            foreach (string port in System.IO.Ports.SerialPort.GetPortNames())
+            {
+                if (!comboBox_COM.Items.Contains(port))
+                    comboBox_COM.Items.Add(port);
+            }
+        }
+
+        // Each network adapter with an IPv4 address follows item 0, the prompt, by name
+        private void comboBox1_DropDown(object sender, System.EventArgs e)
+        {
+            foreach (NetworkInterface adapter in NetworkInterface.GetAllNetworkInterfaces())
+            {
+                if ((AdapterIPv4Address(adapter) != null) && !comboBox1.Items.Contains(adapter.Name))
+                    comboBox1.Items.Add(adapter.Name);
+            }
+        }
+
+        static UnicastIPAddressInformation AdapterIPv4Address(NetworkInterface adapter)
+        {
+            foreach (UnicastIPAddressInformation address in adapter.GetIPProperties().UnicastAddresses)
+            {
+                if (address.Address.AddressFamily == AddressFamily.InterNetwork)
+                    return address;
+            }
+            return null;
+        }
+
+        private void comboBox_COM_SelectedIndexChanged(object sender, System.EventArgs e)
+        {
+            InterfaceItemSelected(comboBox_COM);
+        }
+
+        private void comboBox1_SelectedIndexChanged(object sender, System.EventArgs e)
+        {
+            InterfaceItemSelected(comboBox1);
+        }
+
+        // A port or adapter past item 0 enables Find Device; item 0, the prompt, disables it
+        void InterfaceItemSelected(System.Windows.Forms.ComboBox list)
+        {
+            btn_FindDev.Enabled = (list.SelectedIndex > 0);
+            if (btn_FindDev.Enabled)
+                ShowMessage("Press Button Find Device");
         }
 
         private void btn_FindDev_Click(object sender, System.EventArgs e)
@@ -1455,6 +1978,39 @@ namespace HIDBootLoader
             Module1.poly = 0x1021;
             Module1.width = 16;
             generate_crc_table();
+        }
+
+        /// <summary>
+        /// Sets msb, mask and crcinit_direct, which crcbitbybitfast reads, from width, crcinit and
+        /// init. With init 1 crcinit is the direct initial value; with init 0 it is the nondirect
+        /// one, which is turned into the direct one by running the register back width times.
+        /// </summary>
+        void generate_crc_table()
+        {
+            uint
+                crc = Module1.crcinit,
+                bit;
+
+            int
+                i;
+
+            Module1.msb = 1u << (Module1.width - 1);
+            Module1.mask = ((Module1.msb - 1) << 1) | 1;
+
+            if (Module1.init == 0)
+            {
+                for (i = 0; i < Module1.width; i++)
+                {
+                    bit = crc & 1;
+                    if (bit != 0)
+                        crc = crc ^ Module1.poly;
+                    crc = crc >> 1;
+                    if (bit != 0)
+                        crc = crc | Module1.msb;
+                }
+            }
+
+            Module1.crcinit_direct = crc & Module1.mask;
         }
 
         /// <summary>
