@@ -17,7 +17,7 @@ namespace HIDBootLoader
         const int DBT_DEVICEARRIVAL = 0x8000;
         const int DBT_DEVICEREMOVEPENDING = 0x8003;
         const int DBT_DEVICEREMOVECOMPLETE = 0x8004;
-        const int DBT_QUERYCHANGECONFIG = 0x0018;
+        const int DBT_QUERYCHANGECONFIG = 0x0017;
         const uint GENERIC_READ = 0x80000000;
         const uint GENERIC_WRITE = 0x40000000;
         const uint FILE_SHARE_READ = 0x00000001;
@@ -896,7 +896,8 @@ namespace HIDBootLoader
                 textBox_device_fw.Text = answer[5] + "." + answer[6];
                 textBox_device_date.Text = ReleaseDate(answer, 7);
                 DeviceAttached();
-                ShowMessage("Press Button Program");
+                listBox1.Items.Add("Press Button Program");
+                listBox1.SelectedIndex = listBox1.Items.Count - 1;
                 btn_ProgramVerify.Enabled = true;
             }));
 
@@ -1218,6 +1219,8 @@ namespace HIDBootLoader
                         Module1.deviceAttached = 0;
                         DeviceRemoved();
                     }
+                    Module1.CloseHandle(h_WriteHandle);
+                    Module1.CloseHandle(h_ReadHandle);
                 }
                 
             }
@@ -1255,7 +1258,6 @@ namespace HIDBootLoader
             bootloaderState = BOOTLOADER_STATE_USB_FOUND;
             ProgramThreadResults = ERR_NONE;
             progressStatus = 0;
-            listBox1.Items.Clear();
             enablePrint = true;
         }
         unsafe void DeviceRemoved()

@@ -166,8 +166,7 @@ namespace HIDBootLoader.Tests
                 typeof(Form1).GetMethod("WndProc", Private).Invoke(form, args);
 
                 Assert.Equal(1, Module1.deviceAttached);
-                // DeviceAttached clears the list
-                Assert.Empty(Messages(form));
+                Assert.Equal(new object[] { "Device attached." }, Messages(form));
             });
         }
 
