@@ -171,22 +171,17 @@ namespace HIDBootLoader
             byte region;
             if (components != null)
             {
-                System.IDisposable
-                    m = components;
-                if (m != null)
-                {
-                    m.Dispose();
-                }
+                components.Dispose();
             }
 
 
             // Regions 0-5 map to pData0-pData5. getMemoryRegion returns null for any other index.
-            for (region = 0; region < 6; region = (byte)(region + 1))
+            for (region = 0; region < 6; region++)
             {
                 pData = getMemoryRegion(region);
-                if ((pData != null))
+                if (pData != null)
                 {
-                    Module1.free((void*)pData);
+                    Module1.free(pData);
                     setMemoryRegion(region, null);
                 }
             }
@@ -756,7 +751,7 @@ namespace HIDBootLoader
         {
             ProgramThreadAbort();
  
-            if ((MultiImageThread != null) && (MultiImageThread.IsAlive != false))
+            if ((MultiImageThread != null) && MultiImageThread.IsAlive)
             {
                 // Thread.Abort throws on a suspended thread, so the thread is resumed before it is
                 // aborted and joined.
@@ -793,7 +788,7 @@ namespace HIDBootLoader
             Module1.bl_no_resp = 1;
 
             // Abort Program Thread
-            if((ProgramThread != null) && (ProgramThread.IsAlive != false))
+            if((ProgramThread != null) && ProgramThread.IsAlive)
             {
                 // Each handle is set to INVALID_HANDLE_VALUE after its I/O is cancelled, so it is
                 // not cancelled twice. The handles are not closed here.
@@ -1262,11 +1257,8 @@ namespace HIDBootLoader
         }
         unsafe void DeviceRemoved()
         {
-            bool
-                attachedState = true;
-
             // A removal after an attach is reported as the end of a successful update.
-            if (deviceAttached == attachedState)
+            if (deviceAttached)
             {            
                 listBox1.Items.Clear();
                 enablePrint = true;
@@ -1299,9 +1291,9 @@ namespace HIDBootLoader
             {
                 pData = getMemoryRegion(i);
 
-                if ((pData != null))
+                if (pData != null)
                 {
-                    Module1.free((void*)pData);
+                    Module1.free(pData);
                     setMemoryRegion(i, null);
                 }
             }
@@ -1309,12 +1301,9 @@ namespace HIDBootLoader
 
         private void tmr_ThreadStatus_Tick(object sender, System.EventArgs e)
         {
-            bool
-                busy = true;
-
             // The guard skips a tick while the previous one is still running. The timer interval
             // is 1 ms.
-            if (inTimer == busy)
+            if (inTimer)
                 return;
 
             inTimer = true;
@@ -1415,7 +1404,7 @@ namespace HIDBootLoader
 
             for (i = 0; i < s.Length; i++)
             {
-                c = (char)s[s.Length - 1 - i];
+                c = s[s.Length - 1 - i];
 
                 if ((c >= 'A') && (c <= 'F'))
                     c = (char)(c - 'A' + 10);
@@ -1502,12 +1491,10 @@ namespace HIDBootLoader
         {
             // Pending transmit and receive operations are aborted and both buffers are cleared
             // before the handle is closed.
-            Module1.PurgeComm(*((int *)pComDev), PURGE_RXABORT |
+            Module1.PurgeComm(*pComDev, PURGE_RXABORT |
                               PURGE_RXCLEAR | PURGE_TXCLEAR | PURGE_TXABORT);
             // Returns the CloseHandle result, which is nonzero on success.
-            int result = Module1.CloseHandle(*((int *)pComDev));
-
-            return result;
+            return Module1.CloseHandle(*pComDev);
         }
 
         /// <summary>
@@ -1552,15 +1539,15 @@ namespace HIDBootLoader
             }
             else if ((Char >= 97) && (Char <= 102))
             {
-                id = (byte)(((Char - 97) & 255) + 10);
+                id = (byte)(Char - 97 + 10);
             }
             else if ((Char >= 65) && (Char <= 70))
             {
-                id = (byte)(((Char - 65) & 255) + 10);
+                id = (byte)(Char - 65 + 10);
             }
             else
             {
-                id =(byte)0;
+                id = 0;
             }
 
             return id;
@@ -1594,7 +1581,7 @@ namespace HIDBootLoader
                 // already finished.
                 SenCMDfinish();
 
-                if (ProgramThread.IsAlive != false)
+                if (ProgramThread.IsAlive)
                 {
 		            Module1.udeventresult = 0;
 		            Module1.CancelIo(Module1.hInterruptEvent );
@@ -1917,7 +1904,7 @@ namespace HIDBootLoader
 
             for (i = 0; i < len; i++)
             {
-                c = (uint)(*p);
+                c = *p;
                 p++;
 
                 if (Module1.refin != 0)
@@ -2042,9 +2029,7 @@ namespace HIDBootLoader
 
 
         // Dispose to deallocate the memory associated to the different regions
-        protected override void Dispose(
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.
-            UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             // The try/finally ensures base.Dispose runs even if freeing throws. When disposing is
             // false, the native buffers are not freed.

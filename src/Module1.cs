@@ -63,13 +63,10 @@ namespace HIDBootLoader
             uint dwFlagsAndAttributes, void* hTemplateFile);
 
         [DllImport("kernel32.dll")]
-        public static extern int CloseHandle(int hObject);
-
-        [DllImport("kernel32.dll")]
         public static extern int CloseHandle(void* hObject);
 
         [DllImport("kernel32.dll")]
-        public static extern int PurgeComm(int hFile, uint dwFlags);
+        public static extern int PurgeComm(void* hFile, uint dwFlags);
 
         [DllImport("kernel32.dll")]
         public static extern int CancelIo(void* hFile);

@@ -119,8 +119,7 @@ int main(void)
 }
 
 #else
-/* The Windows calls. Handles are small numbers, so that the int forms of CloseHandle and
- * PurgeComm that Module1 declares see them whole. */
+/* The Windows calls. A handle is HANDLE_BASE plus its index in handles. */
 #define INVALID_HANDLE ((void *)(intptr_t)-1)
 #define HANDLE_BASE 0x100
 #define HANDLES 64
