@@ -1504,11 +1504,11 @@ namespace HIDBootLoader
         unsafe void ReceiveData(void **pComDev, sbyte *pBuffer, int BytesToReceive)
         {
             int
-                e;
+                received;
 
-            e = 0;
-            while (e != BytesToReceive)
-                e = e + ReadCommBlock(pComDev, pBuffer + e, BytesToReceive - e);
+            received = 0;
+            while (received != BytesToReceive)
+                received = received + ReadCommBlock(pComDev, pBuffer + received, BytesToReceive - received);
 
         }
 
@@ -1891,7 +1891,7 @@ namespace HIDBootLoader
         /// <summary>
         /// Computes the CRC one bit at a time, MSB first, over len bytes from p. It uses the
         /// Module1 parameters, so a setup_crc routine must run first. With len 0 it returns only
-        /// the initial value after reflection, xorot and mask.
+        /// the initial value after reflection, xorout and mask.
         /// </summary>
         unsafe uint crcbitbybitfast(byte *p, uint len)
         {
@@ -1926,10 +1926,10 @@ namespace HIDBootLoader
 
             }
 
-            if (Module1.refot != 0)
+            if (Module1.refout != 0)
                 crc = reflect(crc, Module1.width);
 
-            crc = crc ^ Module1.xorot;
+            crc = crc ^ Module1.xorout;
             // The mask keeps only the low width bits, because the left shifts carry bits above the
             // CRC width.
             crc = crc & Module1.mask;
@@ -1939,7 +1939,7 @@ namespace HIDBootLoader
 
 
         /// <summary>
-        /// Only poly and width are set here. crcinit, xorot and the reflection flags keep whatever
+        /// Only poly and width are set here. crcinit, xorout and the reflection flags keep whatever
         /// values were last set, for example by setup_crcCCITT16.
         /// </summary>
         void setup_crcCCITT32()
@@ -1960,10 +1960,10 @@ namespace HIDBootLoader
         void setup_crcCCITT16()
         {
             Module1.crcinit = 0xffffffff;
-            Module1.xorot = 0;
+            Module1.xorout = 0;
             Module1.init = 1;
             Module1.refin = 0;
-            Module1.refot = 0;
+            Module1.refout = 0;
             Module1.poly = 0x1021;
             Module1.width = 16;
             generate_crc_table();

@@ -48,10 +48,10 @@ namespace HIDBootLoader
         public static uint poly;
         public static uint crcinit;
         public static uint crcinit_direct;
-        public static uint xorot;
+        public static uint xorout;
         public static int init;
         public static int refin;
-        public static int refot;
+        public static int refout;
         public static uint msb;
         public static uint mask;
         public static ushort rem;
