@@ -15,7 +15,7 @@ using Xunit;
 namespace HIDBootLoader.Tests
 {
     /// <summary>
-    /// The jobs of the main window, through its own handlers and, for the device, the stand-in
+    /// What the main window does, through its own handlers and, for the device, the stand-in
     /// of stubs/.
     /// </summary>
     public unsafe class Form1Tests
@@ -162,8 +162,7 @@ namespace HIDBootLoader.Tests
                 Module1.deviceAttached = 0;
 
                 Message arrival = Message.Create(form.Handle, 0x0219, (IntPtr)0x8000, IntPtr.Zero);
-                object[] args = { arrival };
-                typeof(Form1).GetMethod("WndProc", Private).Invoke(form, args);
+                typeof(Form1).GetMethod("WndProc", Private).Invoke(form, new object[] { arrival });
 
                 Assert.Equal(1, Module1.deviceAttached);
                 Assert.Equal(new object[] { "Device attached." }, Messages(form));
