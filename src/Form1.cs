@@ -40,7 +40,7 @@ namespace HIDBootLoader
 
         // Thread result codes
         const byte ERR_NONE = 0;
-        const byte ERR_USB = 1;
+        const byte PROGRAMMING_COMPLETE = 1;
         const byte ERR_USB_PROGRAM = 2;
         const byte ERR_UNKNOWN = 255;
 
@@ -742,7 +742,7 @@ namespace HIDBootLoader
                 }));
                 ProgramThread.Join();
 
-                if (ProgramThreadResults != ERR_USB)
+                if (ProgramThreadResults != PROGRAMMING_COMPLETE)
                     break;
             }
         }
@@ -927,7 +927,7 @@ namespace HIDBootLoader
 
             if (success)
                 Module1.bl_FirstRunAfterFWLoad = true;
-            ProgramThreadResults = success ? ERR_USB : ERR_USB_PROGRAM;
+            ProgramThreadResults = success ? PROGRAMMING_COMPLETE : ERR_USB_PROGRAM;
         }
 
         // A command: byte 0 the command, byte 1 the region, bytes 2-5 a number (little-endian)
@@ -1315,7 +1315,7 @@ namespace HIDBootLoader
             progressBar_Status.Value = (int)progressStatus;
 
             // Results are acted on only in the USB_FOUND state. Setting bootloaderState to
-            // ERR_UNKNOWN (255) or PROGRAMMING_COMPLETE stops further handling until
+            // ERR_UNKNOWN (255) or to the PROGRAMMING_COMPLETE state stops further handling until
             // DeviceAttached sets USB_FOUND again.
             if (bootloaderState == BOOTLOADER_STATE_USB_FOUND)
             {
@@ -1324,7 +1324,7 @@ namespace HIDBootLoader
                     case ERR_NONE:
                     break;
 
-                    case ERR_USB:
+                    case PROGRAMMING_COMPLETE:
                     enablePrint = true;
                     if (enablePrint == true)
                     {
