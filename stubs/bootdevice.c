@@ -146,7 +146,7 @@ static uint32_t last_error;
 
 static int handle_index(void *h)
 {
-    int i = (int)(uint32_t)(uintptr_t)h - HANDLE_BASE;
+    int i = (int)((intptr_t)h - HANDLE_BASE);
 
     if (i < 0 || i >= HANDLES || handles[i].kind == CLOSED)
     {
